@@ -1,0 +1,26 @@
+using System.Reflection;
+using System.Resources;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+// General Information about an assembly is controlled through the following
+// set of attributes. Change these attribute values to modify the information
+// associated with an assembly.
+[assembly: AssemblyTitle("SoftwareUpdateLib")]
+[assembly: AssemblyDescription("Provides software update check functionality")]
+
+// Setting ComVisible to false makes the types in this assembly not visible
+// to COM components.  If you need to access a type in this assembly from
+// COM, set the ComVisible attribute to true on that type.
+[assembly: ComVisible(false)]
+
+// The following GUID is for the ID of the typelib if this project is exposed to COM
+[assembly: Guid("ebeb74ba-609c-4579-ae92-8ff84ed77c83")]
+
+// Version information for an assembly consists of the following four values:
+//
+// Major Version
+// Minor Version 
+// Build Number
+// Revision
+[assembly: AssemblyVersion("1.0.5.5")]
