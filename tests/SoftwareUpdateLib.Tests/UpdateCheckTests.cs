@@ -41,6 +41,7 @@ namespace SoftwareUpdateLib.Tests
     [Theory]
     [InlineData("de-DE", "en de", "Setup-de.exe")]
     [InlineData("de-DE", "en", "Setup-en.exe")]
+    [InlineData("de-DE", "en DE", "Setup-DE.exe")]
     [InlineData("fr-FR", "de", null)]
     public void RunUpdateCheck_TakesTheClosestLanguage(string language, string offered, string downloaded)
     {

@@ -84,7 +84,7 @@ namespace SoftwareUpdateLib
                             updateManifest.PlatformType = upgradePackage.Attribute("Platform").Value;
 
                             // Process language-specific updates
-                            Dictionary<string, Uri> downloadLocationByLanguage = new Dictionary<string, Uri>();
+                            Dictionary<string, Uri> downloadLocationByLanguage = new Dictionary<string, Uri>(StringComparer.OrdinalIgnoreCase);
                             XElement installUrls = upgradePackage.Element("InstallURL");
                             foreach (XElement installUrl in installUrls.Descendants())
                             {
