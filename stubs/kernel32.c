@@ -1,12 +1,14 @@
 /*
  * Stand-in for Windows' kernel32.dll on Linux under Mono: CreateProcess only, with the
  * signature SoftwareUpdateLib's SoftwareUpdate declares. Windows programs run here under
- * Mono, so it starts `mono APPLICATION` as a new process and fills in its process ID.
+ * Mono, so it starts `mono APPLICATION` as a new process and fills in its process ID. Like
+ * CreateProcess, it refuses a file that is no Windows program (no "MZ" header).
  * Built as libkernel32.so beside SoftwareUpdateLib.dll by stubs.targets; Mono reaches it
  * through the dllmap in SoftwareUpdateLib.dll.config.
  */
 #include <spawn.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 
 extern char **environ;
@@ -33,9 +35,17 @@ int CreateProcess(const char *applicationName, char *commandLine, void *processA
   (void)currentDirectory;
   (void)startupInfo;
 
+  char header[2] = { 0, 0 };
+  FILE *application = applicationName == NULL ? NULL : fopen(applicationName, "rb");
+  if (application != NULL)
+  {
+    fread(header, 1, sizeof header, application);
+    fclose(application);
+  }
+
   pid_t pid;
   char *argv[] = { "mono", (char *)applicationName, NULL };
-  if (applicationName == NULL || posix_spawnp(&pid, "mono", NULL, NULL, argv, environ) != 0)
+  if (header[0] != 'M' || header[1] != 'Z' || posix_spawnp(&pid, "mono", NULL, NULL, argv, environ) != 0)
   {
     return 0;
   }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -171,6 +172,19 @@ namespace SoftwareUpdateLib.Tests
       File.Delete(this.ReadyFile);
 
       Assert.False(update.InvokeInstaller(out installer));
+      Assert.Equal(SoftwareUpdateStatus.Error, this.Statuses().Last());
+    }
+
+    [Fact]
+    public void InvokeInstaller_FileThatIsNoProgram_ReportsError()
+    {
+      SoftwareUpdate update = this.CheckUpdate(Encoding.ASCII.GetBytes("no program"));
+      update.RequireDigitallySignedBinaries = false;
+      Assert.True(update.DownloadAndVerifyUpdate());
+
+      Process installer;
+      Assert.False(update.InvokeInstaller(out installer));
+
       Assert.Equal(SoftwareUpdateStatus.Error, this.Statuses().Last());
     }
 

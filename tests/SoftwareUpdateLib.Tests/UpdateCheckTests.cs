@@ -124,6 +124,18 @@ namespace SoftwareUpdateLib.Tests
     }
 
     [Fact]
+    public void RunUpdateCheck_SkipsAPackageForAnotherPlatform()
+    {
+      string x86 = UpdateServer.Package("Brava App", "3.0.0.0", "en", this.server.Url("Setup.exe")).Replace("Platform=\"x64\"", "Platform=\"x86\"");
+      this.server.AddManifest(x86, UpdateServer.Package("Brava App", "2.1.0.0", "en", this.server.Url("Setup.exe")));
+      SoftwareUpdate update = this.CreateUpdate("Brava App", "2.0.0.0", "en");
+
+      Assert.True(update.RunUpdateCheck());
+
+      Assert.Equal(new Version(2, 1, 0, 0), update.UpdateVersion);
+    }
+
+    [Fact]
     public void Constructor_RefusesMissingArguments()
     {
       Version version = new Version(1, 0);

@@ -30,6 +30,18 @@ namespace SoftwareUpdateLib.Tests
     }
 
     [Fact]
+    public void RunUpdateCheck_SkipsAPackageForAnotherPlatform()
+    {
+      string x86 = UpdateServer.Package("XPService", "6.0.0.0", "en", this.server.Url("Setup.exe")).Replace("Platform=\"x64\"", "Platform=\"x86\"");
+      this.server.AddManifest(x86, UpdateServer.Package("XPService", "5.2.0.0", "en", this.server.Url("Setup.exe")));
+      XPService.SoftwareUpdate update = this.CreateUpdate();
+
+      Assert.True(update.RunUpdateCheck());
+
+      Assert.Equal(new Version(5, 2, 0, 0), update.UpdateVersion);
+    }
+
+    [Fact]
     public void RunUpdateCheck_UnreachableManifest_ReportsManifestError()
     {
       XPService.SoftwareUpdate update = this.CreateUpdate();

@@ -215,7 +215,11 @@ namespace SoftwareUpdateLib
             PROCESS_INFORMATION processInfo = default(PROCESS_INFORMATION);
 
             /* start the updater process directly. */
-            CreateProcess(this.readyUpdatePath, null, IntPtr.Zero, IntPtr.Zero, false, 0x1000000, IntPtr.Zero, null, ref startupinfo, out processInfo);
+            if (!CreateProcess(this.readyUpdatePath, null, IntPtr.Zero, IntPtr.Zero, false, 0x1000000, IntPtr.Zero, null, ref startupinfo, out processInfo))
+            {
+              this.OnStatusUpdate(new UpdateStatusArgs { Status = SoftwareUpdateStatus.Error });
+              return false;
+            }
           }
         }
         catch (Exception e)
@@ -426,8 +430,8 @@ namespace SoftwareUpdateLib
 
           IEnumerable<UpdateManifest> manifestDownload = UpdateManifest.ProcessManifestFile(manifestContents);
 
-          // search for a manifest with the appropriate language and product name and a newer available version. If it matches, bail out.
-          foreach (UpdateManifest manifest in manifestDownload.Where(v => ReplaceSpecialUnicodeCharacters(v.ProductName) == this.productName))
+          // search for a manifest with the appropriate language, platform and product name and a newer available version. If it matches, bail out.
+          foreach (UpdateManifest manifest in manifestDownload.Where(v => ReplaceSpecialUnicodeCharacters(v.ProductName) == this.productName && string.Compare(v.PlatformType, this.platform, true) == 0))
           {
             if (this.currentProductVersion < manifest.UpdateVersion)
             {

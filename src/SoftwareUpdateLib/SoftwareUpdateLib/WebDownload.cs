@@ -101,7 +101,7 @@ namespace SoftwareUpdateLib
         /// </summary>
         public AcquireStatus JoinDownload()
         {
-            downloadThread.Join();
+            if (downloadStarted) downloadThread.Join();
 
             AcquireStatus result = AcquireStatus.Unknown;
 

@@ -22,6 +22,8 @@ namespace BravaRex.SoftwareUpdate
 
         private Version currentProductVersion;
 
+        private string platform;
+
         private object synchLock = new object();
 
         /// <summary>
@@ -65,6 +67,7 @@ namespace BravaRex.SoftwareUpdate
             this.manifestUrl = manifestUrl;
             this.productName = productName;
             this.currentProductVersion = currentVersion;
+            this.platform = platform;
         }
 
         /// <summary>
@@ -154,7 +157,7 @@ namespace BravaRex.SoftwareUpdate
                     {
                         ms.Seek(0L, SeekOrigin.Begin);
                         IEnumerable<UpdateManifest> avail = UpdateManifest.ProcessManifestFile(ms);
-                        foreach (var v in avail.Where(v => ReplaceSpecialUnicodeCharacters(v.ProductName) == this.productName))
+                        foreach (var v in avail.Where(v => ReplaceSpecialUnicodeCharacters(v.ProductName) == this.productName && string.Compare(v.PlatformType, this.platform, true) == 0))
                         {
                             // Check version
                             if (this.currentProductVersion < v.UpdateVersion)

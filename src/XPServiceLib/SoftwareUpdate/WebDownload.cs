@@ -87,7 +87,10 @@ namespace BravaRex.SoftwareUpdate
         {
             lock (this.synchLock)
             {
-                this.downloadThread.Join();
+                if (this.downloadStarted)
+                {
+                    this.downloadThread.Join();
+                }
             }
 
             AcquireStatus retVal = AcquireStatus.Unknown;
