@@ -17,7 +17,7 @@ namespace SoftwareUpdateLib.TrustVerification
     /// </summary>
     internal class SoftwareTrustVerification
     {
-        private readonly List<X509Certificate2> trustedCertificatesData = new List<X509Certificate2>();
+        private readonly List<X509Certificate2> trustedCertificates = new List<X509Certificate2>();
         private readonly INativeMethods nativeMethods = new NativeMethods();
 
         /// <summary>
@@ -52,12 +52,12 @@ namespace SoftwareUpdateLib.TrustVerification
                     }
                     else
                     {
-                        this.trustedCertificatesData.Add(certificate);
+                        this.trustedCertificates.Add(certificate);
                     }
                 }
 
                 // If no certificates could be validated - throw an exception
-                if (this.trustedCertificatesData.Count == 0 && certificateCount > 0)
+                if (this.trustedCertificates.Count == 0 && certificateCount > 0)
                 {
                     throw new ArgumentException("All provided certificate data failed certificate verification", "trustedCertificatesData");
                 }
@@ -74,7 +74,7 @@ namespace SoftwareUpdateLib.TrustVerification
         {
             if (fileStream == null) throw new ArgumentNullException("fileStream");
 
-            if (trustedCertificatesData.Count == 0)
+            if (trustedCertificates.Count == 0)
             {
                 return true;
             }
@@ -136,7 +136,7 @@ namespace SoftwareUpdateLib.TrustVerification
             try
             {
                 // Check the enabled state of providers
-                var validTrustedCerts = trustedCertificatesData.Where(v => v.Verify());
+                var validTrustedCerts = trustedCertificates.Where(v => v.Verify());
                 if (validTrustedCerts.Count() == 0)
                 {
                     Trace.WriteLine(string.Format("There are no verifiable trusted certificates available - assuming verification failure"));
