@@ -124,13 +124,10 @@ namespace SoftwareUpdateLib
     {
       get
       {
-        IList<byte[]> value;
         lock (this.synchLock)
         {
-          value = this.trustedCertificateData;
+          return this.trustedCertificateData;
         }
-
-        return value;
       }
     }
 
@@ -139,13 +136,10 @@ namespace SoftwareUpdateLib
     {
       get
       {
-        bool value;
         lock (this.synchLock)
         {
-          value = this.requireDigitallySigned;
+          return this.requireDigitallySigned;
         }
-
-        return value;
       }
 
       set

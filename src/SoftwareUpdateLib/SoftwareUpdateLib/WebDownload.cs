@@ -160,12 +160,12 @@ namespace SoftwareUpdateLib
                             double timeDelta = (DateTime.Now - downloadStart).TotalSeconds;
                             if (timeDelta > 0.0)
                             {
-                                args.DownloadRate = (uint)((double)totalRead / timeDelta);
+                                args.DownloadRate = (uint)(totalRead / timeDelta);
                             }
 
                             if (determinateSize > 0)
                             {
-                                args.PercentageComplete = ((Decimal)totalRead / (Decimal)determinateSize) * 100.0M;
+                                args.PercentageComplete = ((Decimal)totalRead / determinateSize) * 100.0M;
                                 if (args.PercentageComplete > 100.0M) // Handle potential rounding erorrs or inconsistency with errata content-length
                                 {
                                     Trace.WriteLine(string.Format("Warning - Download status percentage is over 100 percent - Total Read: {0}, Reported Response Length: {1}", totalRead, determinateSize));

@@ -139,7 +139,7 @@ namespace SoftwareUpdateLib.TrustVerification
                 var validTrustedCerts = trustedCertificates.Where(v => v.Verify());
                 if (validTrustedCerts.Count() == 0)
                 {
-                    Trace.WriteLine(string.Format("There are no verifiable trusted certificates available - assuming verification failure"));
+                    Trace.WriteLine("There are no verifiable trusted certificates available - assuming verification failure");
                     return false;
                 }
 
