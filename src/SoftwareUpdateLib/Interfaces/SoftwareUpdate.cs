@@ -279,7 +279,7 @@ namespace SoftwareUpdateLib
 
               File.Move(processedFilePath, finalFilePath);
 
-             using (FileStream updateStream = new FileStream(finalFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+              using (FileStream updateStream = new FileStream(finalFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
               {
                 if (updateStatus == AcquireStatus.Completed)
                 {
